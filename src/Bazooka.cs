@@ -271,7 +271,7 @@ namespace Peak.Bazooka
                 if (character.photonView.IsMine)
                     launch?.Blast(direction, strength, Plugin.Knockback);
                 else
-                    character.photonView.RPC(nameof(BazookaShooter.RPC_BazookaBlast), character.photonView.Owner, direction, strength, Plugin.Knockback, shotId);
+                    character.photonView.RPC(nameof(GunCharacterLaunch.RPC_BazookaBlast), character.photonView.Owner, direction, strength, Plugin.Knockback, shotId);
                 return true;
             }
 
@@ -353,9 +353,9 @@ namespace Peak.Bazooka
                 GetComponent<Action_Ammo>()?.ApplyInfinite();
                 yield break;
             }
-            if (Item.HasData(DataEntryKey.Fuel))
+            if (Item.HasData(DataEntryKey.Uses))
             {
-                OptionableIntItemData magazine = Item.GetData<OptionableIntItemData>(DataEntryKey.Fuel);
+                OptionableIntItemData magazine = Item.GetData<OptionableIntItemData>(DataEntryKey.Uses);
                 // A stored value of 0 or more is kept; only a missing or negative value gets
                 // refilled.
                 if (magazine.HasData && magazine.Value >= 0)
