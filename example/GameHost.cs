@@ -204,6 +204,17 @@ public static class GameHost
         return character;
     }
 
+    /// <summary>A loose item lying on the ground, with a rigidbody and a cooking state.</summary>
+    public static Item SpawnLooseItem(string name, Vector3 position)
+    {
+        GameObject body = SpawnObject(name, position, 0.2f, "Item");
+        body.AddComponent<Rigidbody>();
+        body.AddComponent<ItemCooking>();
+        Item item = body.AddComponent<Item>();
+        item.UIData.itemName = name;
+        return item;
+    }
+
     /// <summary>A networked object at the position with a sphere collider of that radius.</summary>
     public static GameObject SpawnObject(string name, Vector3 position, float radius = 0.5f, string layer = "Default")
     {

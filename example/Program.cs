@@ -28,11 +28,7 @@ Console.WriteLine($"Host: {scout.name} holds '{bazooka.GetItemName(bazooka.data)
 GameObject beetleBody = GameHost.SpawnObject("Beetle", new Vector3(0f, 1.4f, 10f), 0.6f);
 beetleBody.AddComponent<Rigidbody>();
 Beetle beetle = beetleBody.AddComponent<Beetle>();
-GameObject appleBody = GameHost.SpawnObject("Apple", new Vector3(1.5f, 0.3f, 10f), 0.2f, "Item");
-appleBody.AddComponent<Rigidbody>();
-ItemCooking cooking = appleBody.AddComponent<ItemCooking>();
-Item apple = appleBody.AddComponent<Item>();
-apple.UIData.itemName = "Apple";
+Item apple = GameHost.SpawnLooseItem("Apple", new Vector3(1.5f, 0.3f, 10f));
 
 var rockets = new Dictionary<Transform, Vector3>();
 void WatchRockets()
@@ -64,6 +60,6 @@ for (int press = 1; press <= 3; press++)
 }
 GameHost.RunFramesUntil(() => { WatchRockets(); return rockets.Count == 0; });
 
-Console.WriteLine($"Host: the beetle is {beetle.mobState}; the apple flies at {appleBody.GetComponent<Rigidbody>().linearVelocity} and was cooked {cooking.timesCookedLocal} time(s).");
+Console.WriteLine($"Host: the beetle is {beetle.mobState}; the apple flies at {apple.rig.linearVelocity} and was cooked {apple.cooking.timesCookedLocal} time(s).");
 Console.WriteLine($"Host: {scout.name} has injury {scout.refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Injury]:0.00}.");
 return 0;

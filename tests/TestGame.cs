@@ -7,6 +7,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -31,13 +32,39 @@ internal static class TestGame
         new Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
         Plugin plugin = GameHost.LoadPlugin();
         Assert.True(GameHost.RunFramesUntil(() => Plugin.BazookaPrefab != null));
+        MainCamera.instance.transform.rotation = Quaternion.identity;
         return plugin;
     }
+
+    /// <summary>A local scout at the position holding a bazooka, and flat ground under the scene.</summary>
+    internal static (Character scout, Item bazooka) ArmedScout(Vector3 position = default)
+    {
+        GameObject ground = GameHost.SpawnObject("Ground", new Vector3(0f, -0.5f, 0f), 0.5f, "Terrain");
+        Object.DestroyImmediate(ground.GetComponent<SphereCollider>());
+        ground.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+        Character scout = GameHost.SpawnScout("Scout", position);
+        Item bazooka = scout.refs.items.SpawnItemInHand("Bazooka");
+        Frames(2);
+        return (scout, bazooka);
+    }
+
+    /// <summary>Aims the camera, presses use and runs frames until every rocket has detonated.</summary>
+    internal static void Shoot(Item bazooka, Vector3 aim)
+    {
+        MainCamera.instance.transform.rotation = Quaternion.LookRotation(aim);
+        bazooka.StartUsePrimary();
+        Assert.True(GameHost.RunFramesUntil(() => Rockets.Length == 0, 400));
+    }
+
+    internal static BazookaRocket[] Rockets => Object.FindObjectsByType<BazookaRocket>(FindObjectsSortMode.None);
 
     internal static void Frames(int count)
     {
         for (int i = 0; i < count; i++) Engine.RunFrame();
     }
+
+    internal static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
+        Assert.True((expected - actual).magnitude <= tolerance, $"Expected {expected}, got {actual}.");
 
     internal static float Status(Character character, CharacterAfflictions.STATUSTYPE type) =>
         character.refs.afflictions.currentStatuses[(int)type];
