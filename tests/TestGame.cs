@@ -5,6 +5,7 @@ using HarmonyLib;
 using Peak.Bazooka;
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -19,18 +20,29 @@ internal static class TestGame
     internal static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), $"PeakBazookaTests-{Environment.ProcessId}");
     internal static string ConfigFile => Path.Combine(ConfigFolder, "PeakBazooka.cfg");
 
+    /// <summary>What the game and the plugin wrote to the console since the last Start.</summary>
+    internal static StringWriter Log { get; private set; } = new();
+
+    static Plugin loaded;
+
     /// <summary>Offline, a new scene, and the plugin loaded on the given cfg text (none: defaults).</summary>
     internal static Plugin Start(string cfg = null, string scene = "Shore")
     {
+        Log = new StringWriter();
+        Console.SetOut(Log);
         if (PhotonNetwork.InRoom) PhotonNetwork.LeaveRoom();
         GameHost.SetUpGame(ConfigFolder);
         if (cfg == null) File.Delete(ConfigFile);
         else File.WriteAllText(ConfigFile, cfg);
         foreach (string file in Directory.GetFiles(ConfigFolder).Where(f => f != ConfigFile)) File.Delete(file);
-        SceneManager.LoadScene(scene);
-        // The loader loads a plugin once per process; a test's fresh load first takes the last one's patches off.
+        // The loader loads a plugin once per process; a test's fresh load first takes the last one's
+        // scene hook and patches off.
+        if (loaded != null)
+            SceneManager.sceneLoaded -= (UnityAction<Scene, LoadSceneMode>)Delegate.CreateDelegate(
+                typeof(UnityAction<Scene, LoadSceneMode>), loaded, "OnSceneLoaded");
         new Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
-        Plugin plugin = GameHost.LoadPlugin();
+        Plugin plugin = loaded = GameHost.LoadPlugin();
+        SceneManager.LoadScene(scene);
         Assert.True(GameHost.RunFramesUntil(() => Plugin.BazookaPrefab != null));
         MainCamera.instance.transform.rotation = Quaternion.identity;
         return plugin;
