@@ -224,11 +224,14 @@ namespace Photon.Pun
 
         /// <summary>
         /// Puts this process in a room as the player with localActor, with masterActor as the master
-        /// client and the other players listed, then calls OnJoinedRoom.
+        /// client, the properties the room already holds and the other players listed, then calls
+        /// OnJoinedRoom.
         /// </summary>
-        public static void JoinRoom(int localActor, int masterActor, params int[] otherActors)
+        public static void JoinRoom(int localActor, int masterActor, Hashtable roomProperties = null, params int[] otherActors)
         {
             CurrentRoom = new Room { MasterClientId = masterActor };
+            foreach (KeyValuePair<object, object> entry in roomProperties ?? new Hashtable())
+                CurrentRoom.CustomProperties[entry.Key] = entry.Value;
             LocalPlayer = new Player(localActor, true);
             CurrentRoom.players[localActor] = LocalPlayer;
             foreach (int actor in otherActors.Append(masterActor).Where(a => a != localActor))
