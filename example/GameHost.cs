@@ -77,6 +77,8 @@ public static class GameHost
         Action_Antizooka cannon = gun.AddComponent<Action_Antizooka>();
         cannon.OnPressed = true;
         cannon.recoilPos = new Vector3(0f, 0.05f, -0.25f);
+        cannon.sfx = ScriptableObject.CreateInstance<SFX_Instance>();
+        cannon.sfx.name = "SFX Antizooka Shot";
         gun.AddComponent<Action_RaycastSpawnSomething>().rayOrigin = muzzle.transform;
         gun.AddComponent<Action_ReduceUses>().OnPressed = true;
         item.antigrav = gun.AddComponent<Antigrav>();

@@ -592,7 +592,7 @@ namespace UnityEngine
         }
 
         static bool Serialised(FieldInfo field) =>
-            !field.IsStatic && !field.IsNotSerialized && !field.IsInitOnly
+            !field.IsStatic && !field.IsDefined(typeof(NonSerializedAttribute)) && !field.IsInitOnly
             && (field.IsPublic || field.IsDefined(typeof(SerializeField)))
             && !typeof(Delegate).IsAssignableFrom(field.FieldType);
 
@@ -623,7 +623,7 @@ namespace UnityEngine
             }
             Type type = value.GetType();
             if (type.IsPrimitive || type.IsEnum || type.IsValueType) return value;
-            if (!type.IsSerializable || depth > 10) return value;
+            if (!type.IsDefined(typeof(SerializableAttribute), false) || depth > 10) return value;
             object clone = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
                 ? Activator.CreateInstance(type, true) : RuntimeHelpers.GetUninitializedObject(type);
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)

@@ -78,11 +78,16 @@ namespace UnityEngine
             return new Vector3(unrotated.x / localScale.x, unrotated.y / localScale.y, unrotated.z / localScale.z);
         }
 
-        public Transform Find(string n)
+        /// <summary>A child by name, or a descendant by a path such as "Muzzle/Shell".</summary>
+        public Transform Find(string path)
         {
-            foreach (Transform child in children)
-                if (child.name == n) return child;
-            return null;
+            Transform found = this;
+            foreach (string part in path.Split('/'))
+            {
+                found = found.children.Find(child => child.name == part);
+                if (found == null) return null;
+            }
+            return found;
         }
     }
 }
