@@ -22,7 +22,7 @@ public class FiringTests
         TestGame.Near(bazooka.transform.Find("Muzzle").position, rocket.transform.position);
         TestGame.Near(Vector3.right, rocket.transform.forward);
         foreach (Bodypart part in scout.refs.ragdoll.partList)
-            TestGame.Near(Vector3.left * 6f, part.rig.linearVelocity);
+            TestGame.Near(-Vector3.right * 6f, part.rig.linearVelocity);
 
         TestGame.Frames(10);
         bazooka.StartUsePrimary();
@@ -112,7 +112,7 @@ public class FiringTests
         GameHost.SpawnObject("Near wall", new Vector3(0f, 1f, -7f), 1f);
         GameHost.SpawnObject("Far wall", new Vector3(0f, 1f, -10f), 1f);
 
-        TestGame.Shoot(bazooka, Vector3.back);
+        TestGame.Shoot(bazooka, -Vector3.forward);
 
         ExplosionEffect fx = Assert.Single(Object.FindObjectsByType<ExplosionEffect>(FindObjectsSortMode.None));
         Assert.InRange(fx.transform.position.z, -6.2f, -5.8f);
@@ -160,11 +160,11 @@ public class FiringTests
         BazookaShooter shooter = scout.GetComponent<BazookaShooter>();
 
         // The foot's collider reaches 0.25 m from its centre at height 0.2.
-        shooter.DetonateRocket(1, new Vector3(0f, 0.2f, -6.5f), Vector3.back);
+        shooter.DetonateRocket(1, new Vector3(0f, 0.2f, -6.5f), -Vector3.forward);
         Assert.Equal(0f, TestGame.Status(scout, CharacterAfflictions.STATUSTYPE.Injury));
         Assert.Equal(0f, scout.data.fallSeconds);
 
-        shooter.DetonateRocket(2, new Vector3(0f, 0.2f, -6.25f), Vector3.back);
+        shooter.DetonateRocket(2, new Vector3(0f, 0.2f, -6.25f), -Vector3.forward);
         Assert.Equal(0.125f, TestGame.Status(scout, CharacterAfflictions.STATUSTYPE.Injury), 3);
     }
 

@@ -23,12 +23,12 @@ public class LookAndFeelTests
         Object.DontDestroyOnLoad(scout.gameObject);
         Character myres = GameHost.SpawnScout("Myres", Vector3.right);
         myres.isScoutmaster = true;
-        GameHost.SpawnScout("Zombie", Vector3.left).gameObject.AddComponent<MushroomZombie>();
+        GameHost.SpawnScout("Zombie", -Vector3.right).gameObject.AddComponent<MushroomZombie>();
         TestGame.Frames(30);
         Assert.Equal("Bazooka", scout.data.currentItem.name);
         Assert.Null(myres.data.currentItem);
 
-        Character late = GameHost.SpawnScout("Late", Vector3.back);
+        Character late = GameHost.SpawnScout("Late", -Vector3.forward);
         TestGame.Frames(60);
         Assert.Equal("Bazooka", late.data.currentItem.name);
         Assert.Equal(2, Bazookas.Length);

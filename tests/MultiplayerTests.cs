@@ -117,16 +117,16 @@ public class MultiplayerTests
         var shooter = host.GetComponent<BazookaShooter>();
         var gun = myBazooka.GetComponent<Action_Gun>();
 
-        shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, Vector3.left, 1f, 30f, 5, From(1));
+        shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, -Vector3.right, 1f, 30f, 5, From(1));
         Assert.Equal(0f, TestGame.Status(me, CharacterAfflictions.STATUSTYPE.Injury));
         gun.RPC_ShotResult(1, 5, true, From(1));
         Assert.Equal(0.4f, TestGame.Status(me, CharacterAfflictions.STATUSTYPE.Injury), 3);
         Assert.True(me.data.fallSeconds > 1f);
-        shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, Vector3.left, 1f, 30f, 5, From(1));
+        shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, -Vector3.right, 1f, 30f, 5, From(1));
         Assert.Equal(0.4f, TestGame.Status(me, CharacterAfflictions.STATUSTYPE.Injury), 3);
 
         gun.RPC_ShotResult(1, 6, true, From(1));
-        shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, Vector3.left, 0f, 30f, 6, From(1));
+        shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, -Vector3.right, 0f, 30f, 6, From(1));
         Assert.Equal(0.6f, TestGame.Status(me, CharacterAfflictions.STATUSTYPE.Injury), 3);
 
         foreach (var (key, value) in new (string, int)[] {
@@ -136,7 +136,7 @@ public class MultiplayerTests
             Room.SetCustomProperties(new Hashtable { [HostConfigSync.RoomShootablesKey] = (int)ShootTargets.Scouts, [HostConfigSync.RoomModeKey] = 0 });
             Room.SetCustomProperties(new Hashtable { [key] = value });
             gun.RPC_ShotResult(1, 7 + value, true, From(1));
-            shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, Vector3.left, 1f, 30f, 7 + value, From(1));
+            shooter.RPC_GunImpact(PhotonNetwork.LocalPlayer, -Vector3.right, 1f, 30f, 7 + value, From(1));
             Assert.Equal(0.6f, TestGame.Status(me, CharacterAfflictions.STATUSTYPE.Injury), 3);
         }
     }

@@ -16,7 +16,6 @@ namespace PEAKLib.Core
         ModDefinition(string id) => Id = id;
 
         public string Id { get; }
-        public List<object> Content { get; } = new();
 
         public static ModDefinition GetOrCreate(PluginInfo info)
         {
@@ -43,7 +42,6 @@ namespace PEAKLib.Items
             ItemDatabase database = SingletonAsset<ItemDatabase>.Instance;
             if (!database.Objects.Contains(Item)) database.Objects.Add(Item);
             Resources.Register(Item.gameObject.name, Item.gameObject);
-            mod.Content.Add(this);
         }
     }
 }

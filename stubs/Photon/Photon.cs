@@ -48,7 +48,6 @@ namespace Photon.Realtime
 
         public Hashtable CustomProperties { get; } = new();
         public int MasterClientId { get; internal set; }
-        public IReadOnlyDictionary<int, Player> Players => players;
 
         public Player GetPlayer(int id) => players.TryGetValue(id, out Player player) ? player : null;
 

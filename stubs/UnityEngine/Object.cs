@@ -303,8 +303,6 @@ namespace UnityEngine
                 else if (onEnableCalled) { onEnableCalled = false; Engine.Send(this, "OnDisable"); }
             }
         }
-
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public sealed class Coroutine
@@ -366,7 +364,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>
@@ -387,7 +384,6 @@ namespace UnityEngine
             Time.deltaTime = Time.fixedDeltaTime;
             Time.time += Time.fixedDeltaTime;
             Time.unscaledTime += Time.fixedDeltaTime;
-            Time.frameCount++;
 
             List<Behaviour> live = Live();
             foreach (Behaviour b in live)
@@ -402,12 +398,6 @@ namespace UnityEngine
             ResumeCoroutines(fixedStep: false);
             foreach (Behaviour b in Live()) if (Alive(b)) Send(b, "LateUpdate");
             RunDestroys();
-        }
-
-        /// <summary>Runs frames for the given span of game time.</summary>
-        public static void RunSeconds(float seconds)
-        {
-            for (float t = 0f; t < seconds - 1e-4f; t += Time.fixedDeltaTime) RunFrame();
         }
 
         static bool Alive(Behaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;

@@ -50,7 +50,6 @@ namespace UnityEngine
     {
         [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         /// <summary>The closest point on the collider to a point; the point itself when it lies inside.</summary>
         public abstract Vector3 ClosestPoint(Vector3 position);

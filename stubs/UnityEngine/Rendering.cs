@@ -70,9 +70,7 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => properties[property] = value;
         public Color GetColor(string property) => properties.TryGetValue(property, out object v) && v is Color c ? c : default;
         public void SetFloat(string property, float value) => properties[property] = value;
-        public float GetFloat(string property) => properties.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void SetTexture(string property, Texture value) => properties[property] = value;
-        public Texture GetTexture(string property) => properties.TryGetValue(property, out object v) ? v as Texture : null;
         public void SetTextureScale(string property, Vector2 value) => properties[property + "_ST.scale"] = value;
         public void SetTextureOffset(string property, Vector2 value) => properties[property + "_ST.offset"] = value;
     }
@@ -105,8 +103,6 @@ namespace UnityEngine
             if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable.");
             pixels = (Color32[])colors.Clone();
         }
-
-        public Color32[] GetPixels32() => isReadable ? (Color32[])pixels.Clone() : throw new InvalidOperationException($"Texture '{name}' is not readable.");
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
