@@ -40,6 +40,7 @@ public static class GameHost
         DynamiteItem = BuildDynamite();
         database.Objects.Add(AntiZooka);
         database.Objects.Add(DynamiteItem);
+        Resources.Register("InertRocket", BuildInertRocket());
     }
 
     /// <summary>An object that lives across scene loads.</summary>
@@ -155,6 +156,29 @@ public static class GameHost
         item.UIData.itemName = "Dynamite";
         stick.AddComponent<Dynamite>().explosionPrefab = explosion;
         return item;
+    }
+
+    /// <summary>The game's inert rocket: a mesh standing along its y axis, with smoke, a trail, physics and a script.</summary>
+    static GameObject BuildInertRocket()
+    {
+        GameObject rocket = Kept("InertRocket");
+        var body = new GameObject("Body");
+        body.transform.SetParent(rocket.transform, false);
+        var mesh = new Mesh { name = "Rocket" };
+        mesh.vertices = new[] { new Vector3(-0.22f, -1f, -0.22f), new Vector3(0.22f, 1f, 0.22f) };
+        body.AddComponent<MeshFilter>().sharedMesh = mesh;
+        body.AddComponent<MeshRenderer>();
+        body.AddComponent<TrailRenderer>();
+        var smoke = new GameObject("Smoke");
+        smoke.transform.SetParent(rocket.transform, false);
+        smoke.AddComponent<ParticleSystem>();
+        smoke.AddComponent<ParticleSystemRenderer>();
+        rocket.AddComponent<Rigidbody>().isKinematic = true;
+        rocket.AddComponent<Joint>();
+        rocket.AddComponent<SphereCollider>().isTrigger = true;
+        rocket.AddComponent<RemoveAfterSeconds>().seconds = float.MaxValue;
+        rocket.transform.position = new Vector3(0f, -500f, 0f);
+        return rocket;
     }
 
     /// <summary>Loads the plugin on a GameObject as the mod loader does; a plugin loaded before is unloaded.</summary>

@@ -51,6 +51,7 @@ for (int press = 1; press <= 3; press++)
 {
     Console.WriteLine($"Host: press {press}.");
     bazooka.StartUsePrimary();
+    WatchRockets();
     for (int frame = 0; frame < 50; frame++)
     {
         Engine.RunFrame();
@@ -60,6 +61,6 @@ for (int press = 1; press <= 3; press++)
 }
 GameHost.RunFramesUntil(() => { WatchRockets(); return rockets.Count == 0; });
 
-Console.WriteLine($"Host: the beetle is {beetle.mobState}; the apple flies at {apple.rig.linearVelocity} and was cooked {apple.cooking.timesCookedLocal} time(s).");
+Console.WriteLine($"Host: the rockets hit the beetle, which is now {beetle.mobState}; the apple flies at {apple.rig.linearVelocity} and was cooked {apple.cooking.timesCookedLocal} time(s).");
 Console.WriteLine($"Host: {scout.name} has injury {scout.refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Injury]:0.00}.");
 return 0;

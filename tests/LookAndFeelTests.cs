@@ -123,23 +123,7 @@ public class LookAndFeelTests
     public void TheRocketIsTheInertRocketStrippedAndTurnedElseTheShellElseASphere()
     {
         TestGame.Start();
-        GameObject inert = GameHost.Template("InertRocket");
-        inert.SetActive(true);
-        var body = new GameObject("Body");
-        body.transform.SetParent(inert.transform, false);
-        var mesh = new Mesh { name = "Rocket" };
-        mesh.vertices = new[] { new Vector3(-0.22f, -1f, -0.22f), new Vector3(0.22f, 1f, 0.22f) };
-        body.AddComponent<MeshFilter>().sharedMesh = mesh;
-        body.AddComponent<MeshRenderer>();
-        body.AddComponent<TrailRenderer>();
-        var smoke = new GameObject("Smoke");
-        smoke.transform.SetParent(inert.transform, false);
-        smoke.AddComponent<ParticleSystem>();
-        smoke.AddComponent<ParticleSystemRenderer>();
-        inert.AddComponent<Rigidbody>();
-        inert.AddComponent<Joint>();
-        inert.AddComponent<SphereCollider>();
-        inert.AddComponent<RemoveAfterSeconds>();
+        GameObject inert = Resources.Load<GameObject>("InertRocket");
         var (_, bazooka) = TestGame.ArmedScout();
         var model = AccessTools.TypeByName("Peak.Bazooka.RocketModel");
 
@@ -152,7 +136,6 @@ public class LookAndFeelTests
             return Assert.Single(TestGame.Rockets).gameObject;
         }
 
-        Resources.Register("InertRocket", inert);
         GameObject rocket = Fire();
         Transform copy = rocket.transform.Find("InertRocket");
         Assert.DoesNotContain(copy.GetComponentsInChildren<Component>(true), c =>
@@ -160,16 +143,16 @@ public class LookAndFeelTests
         TestGame.Near(rocket.transform.forward, copy.rotation * Vector3.up);
         TestGame.Near(Vector3.one * 0.5f, copy.localScale);
 
-        Resources.Register("InertRocket", null);
-        rocket = Fire();
-        Assert.Equal("BazookaRocket", rocket.name);
-        Assert.True(rocket.GetComponent<MeshRenderer>().enabled);
-        Assert.Equal("Shell", rocket.GetComponent<MeshFilter>().sharedMesh.name);
-
         Transform shell = Plugin.BazookaPrefab.transform.Find("Muzzle/Shell");
-        shell.name = "Stowed";
         try
         {
+            Resources.Register("InertRocket", null);
+            rocket = Fire();
+            Assert.Equal("BazookaRocket", rocket.name);
+            Assert.True(rocket.GetComponent<MeshRenderer>().enabled);
+            Assert.Equal("Shell", rocket.GetComponent<MeshFilter>().sharedMesh.name);
+
+            shell.name = "Stowed";
             rocket = Fire();
             Assert.Equal("Sphere", rocket.GetComponent<MeshFilter>().sharedMesh.name);
             Assert.Null(rocket.GetComponent<Collider>());
@@ -178,6 +161,7 @@ public class LookAndFeelTests
         finally
         {
             shell.name = "Shell";
+            Resources.Register("InertRocket", inert);
         }
     }
 
