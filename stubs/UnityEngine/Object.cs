@@ -18,7 +18,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int instanceId = ++nextId;
+        int instanceId = ++nextId;
         internal bool destroyed;
         internal bool dontDestroyOnLoad;
 
@@ -50,18 +50,18 @@ namespace UnityEngine
         internal virtual Object CloneAsset()
         {
             var copy = (Object)MemberwiseClone();
-            Unsafe.AsRef(in copy.instanceId) = ++nextId;
+            copy.instanceId = ++nextId;
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false, null, null);
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, null, null);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, null, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Instantiate(original, null, false, position, rotation);
+            Instantiate(original, null, position, rotation);
 
-        static T Instantiate<T>(T original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation) where T : Object
+        static T Instantiate<T>(T original, Transform parent, Vector3? position, Quaternion? rotation) where T : Object
         {
             if (original == null)
                 throw new ArgumentException("The Object you want to instantiate is null.");
@@ -110,7 +110,7 @@ namespace UnityEngine
             foreach (GameObject go in Engine.Objects.ToArray())
                 if (go.activeInHierarchy)
                     foreach (Component c in go.components)
-                        if (c is T t && !(c is Behaviour b && !b.enabled)) found.Add(t);
+                        if (c is T t) found.Add(t);
             return found.ToArray();
         }
     }
