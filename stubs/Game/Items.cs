@@ -26,7 +26,7 @@ public class ItemDatabase : Zorro.Core.SingletonAsset<ItemDatabase>
 
 public enum ItemState { Ground, Held, InBackpack }
 
-public enum DataEntryKey { Uses, Fuel }
+public enum DataEntryKey { Uses }
 
 public abstract class DataEntryValue { }
 
