@@ -179,13 +179,8 @@ public class Action_AskBingBong : ItemAction
 
 public class TiedBalloon : MonoBehaviourPun
 {
-    public bool popped;
-
-    public void Pop()
-    {
-        popped = true;
-        Destroy(gameObject);
-    }
+    /// <summary>The balloon bursts and is gone.</summary>
+    public void Pop() => Destroy(gameObject);
 }
 
 public class Balloon : MonoBehaviour

@@ -146,7 +146,6 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => !destroyed && activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -237,7 +236,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public new string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
         internal bool awoken, started, onEnableCalled;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -555,7 +553,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
-            var copy = new GameObject(source.name, false) { layer = source.layer, tag = source.tag };
+            var copy = new GameObject(source.name, false) { layer = source.layer };
             map[source] = copy;
             if (!source.activeSelf) copy.SetActiveSilently(false);
             foreach (Component c in source.components)
@@ -626,8 +624,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }

@@ -148,7 +148,6 @@ namespace UnityEngine
         [field: SerializeField] public float mass { get; set; } = 1f;
         [field: SerializeField] public bool isKinematic { get; set; }
         [field: SerializeField] public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 position => transform.position;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
