@@ -12,9 +12,9 @@ internal static class AntizookaChargeStartPatch
     private static bool Prepare() => AccessTools.Method(typeof(Action_Antizooka), "PlayChargeFX") != null;
 
     /// <summary>
-    /// This skips the charge effect for every Action_Antizooka, not only bazookas.
+    /// The bazooka fires at once, so its charge effect is skipped; items without Action_Gun keep the stock one.
     /// </summary>
-    private static bool Prefix() => false;
+    private static bool Prefix(Action_Antizooka __instance) => __instance.GetComponent<Action_Gun>() == null;
 }
 
 [HarmonyPatch(typeof(Action_Antizooka), "StopChargeFX")]
@@ -22,7 +22,7 @@ internal static class AntizookaChargeStopPatch
 {
     private static bool Prepare() => AccessTools.Method(typeof(Action_Antizooka), "StopChargeFX") != null;
 
-    private static bool Prefix() => false;
+    private static bool Prefix(Action_Antizooka __instance) => __instance.GetComponent<Action_Gun>() == null;
 }
 
 [HarmonyPatch(typeof(Action_Antizooka), "RPCA_Shoot")]
