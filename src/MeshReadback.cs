@@ -31,6 +31,7 @@ namespace Peak.Bazooka
                 return copy;
             }
 
+            Mesh rebuilt = null;
             try
             {
                 VertexAttributeDescriptor[] attributes = source.GetVertexAttributes();
@@ -39,7 +40,7 @@ namespace Peak.Bazooka
                 foreach (VertexAttributeDescriptor a in attributes)
                     vertexStreams = System.Math.Max(vertexStreams, a.stream + 1);
 
-                var rebuilt = new Mesh { name = source.name };
+                rebuilt = new Mesh { name = source.name };
                 rebuilt.SetVertexBufferParams(source.vertexCount, attributes);
 
                 for (int stream = 0; stream < vertexStreams; stream++)
@@ -106,6 +107,7 @@ namespace Peak.Bazooka
             catch (Exception e)
             {
                 Plugin.Log.LogWarning($"Could not read mesh '{source.name}' back from the GPU: {e.Message}");
+                if (rebuilt != null) UnityEngine.Object.Destroy(rebuilt);
                 return null;
             }
         }
