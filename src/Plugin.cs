@@ -590,10 +590,11 @@ public class Plugin : BaseUnityPlugin
 
         // Register through PEAKLib.
         ItemContent content = new(bazooka);
-        content.Register(ModDefinition.GetOrCreate(Info));
+        try { content.Register(ModDefinition.GetOrCreate(Info)); }
+        catch { UnityEngine.Object.Destroy(gunObject); throw; }
 
-        // The prefab is set only after registration succeeds. If registration throws,
-        // BazookaPrefab stays null and the coroutine tries the whole build again.
+        // The prefab is set only after registration succeeds. If registration throws, the clone
+        // is destroyed, BazookaPrefab stays null and the coroutine tries the whole build again.
         BazookaPrefab = gunObject;
 
         // Clear the cached spawn weights so the cloned loot entry is picked up.
