@@ -13,7 +13,8 @@ namespace Peak.Bazooka
     internal static class ShotLedger
     {
         /// <summary>
-        /// Seconds after which an authorized shot and its records are dropped.
+        /// Seconds after which an authorized shot and its records, or a queued hit of a shot never
+        /// authorized, are dropped.
         /// </summary>
         const float AuthorizedShotLifetime = 10f;
 
@@ -35,11 +36,13 @@ namespace Peak.Bazooka
         {
             public readonly int TargetId;
             public readonly Action Apply;
+            public readonly float Queued;
 
-            public PendingHit(int targetId, Action apply)
+            public PendingHit(int targetId, Action apply, float queued)
             {
                 TargetId = targetId;
                 Apply = apply;
+                Queued = queued;
             }
         }
 
@@ -63,6 +66,14 @@ namespace Peak.Bazooka
             foreach (KeyValuePair<long, float> entry in authorizedShots)
             {
                 if (now - entry.Value > AuthorizedShotLifetime)
+                {
+                    dead.Add(entry.Key);
+                }
+            }
+            // A queue is as old as its first hit.
+            foreach (KeyValuePair<long, List<PendingHit>> entry in pendingHits)
+            {
+                if (now - entry.Value[0].Queued > AuthorizedShotLifetime)
                 {
                     dead.Add(entry.Key);
                 }
@@ -129,7 +140,7 @@ namespace Peak.Bazooka
 
                 // Repeated hits on the same target are all queued. At flush only the first is
                 // applied.
-                queue.Add(new PendingHit(targetId, apply));
+                queue.Add(new PendingHit(targetId, apply, Time.time));
                 // The caller must not apply a queued hit now, because the callback applies it
                 // later.
                 return false;
