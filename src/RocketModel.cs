@@ -107,15 +107,15 @@ namespace Peak.Bazooka
         static void Strip(GameObject model)
         {
             var effects = new System.Collections.Generic.List<string>();
-            // Particle renderers go before the particle systems they depend on.
+            // Particle systems go before the renderers they depend on.
+            foreach (ParticleSystem ps in model.GetComponentsInChildren<ParticleSystem>(true))
+            {
+                Object.DestroyImmediate(ps);
+            }
             foreach (ParticleSystemRenderer pr in model.GetComponentsInChildren<ParticleSystemRenderer>(true))
             {
                 effects.Add(pr.name);
                 Object.DestroyImmediate(pr);
-            }
-            foreach (ParticleSystem ps in model.GetComponentsInChildren<ParticleSystem>(true))
-            {
-                Object.DestroyImmediate(ps);
             }
             foreach (Renderer r in model.GetComponentsInChildren<Renderer>(true))
             {
