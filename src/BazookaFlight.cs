@@ -24,7 +24,7 @@ namespace Peak.Bazooka
         /// Looked up by name at load; null when the type is absent, and then nothing counts as a
         /// zombie.
         /// </summary>
-        private static readonly System.Type ZombieType = GameCompat.FindType("MushroomZombie");
+        private static readonly System.Type ZombieType = GameCompat.FindType(GameCompat.ZombieTypeName);
 
         public static bool IsZombie(Character character)
         {

@@ -105,7 +105,7 @@ public class BazookaShooter : MonoBehaviourPun
             // Includes inactive children, since the Shell may be disabled inside the prefab.
             foreach (Transform child in prefab.GetComponentsInChildren<Transform>(true))
             {
-                if (child != null && child.name == "Shell") { shell = child; break; }
+                if (child != null && child.name == BazookaPaint.ShellName) { shell = child; break; }
             }
         }
 
@@ -177,7 +177,7 @@ public class BazookaShooter : MonoBehaviourPun
             GameObject fx = UnityEngine.Object.Instantiate(Plugin.ExplosionPrefab, point, Quaternion.identity);
 
             // Scale the whole effect to the configured radius, so the cloud stays inside the area the blast reaches.
-            float cap = Plugin.ExplosionRadius / 5f;
+            float cap = Plugin.ExplosionRadius / Plugin.DynamiteExplosionRadius;
             fx.transform.localScale = Vector3.one * cap;
 
             var ball = fx.GetComponent<ExplosionEffect>() ?? fx.GetComponentInChildren<ExplosionEffect>();
@@ -205,7 +205,7 @@ public class BazookaShooter : MonoBehaviourPun
             fx.SetActive(true);
             // The effect is destroyed after 7 seconds no matter how long its particles or audio
             // last.
-            UnityEngine.Object.Destroy(fx, 7f);
+            UnityEngine.Object.Destroy(fx, Plugin.ExplosionCleanupSeconds);
         }
 
         GamefeelHandler.instance.AddPerlinShakeProximity(point, Plugin.ExplosionShake, 0.2f, 15f, 10f);
@@ -409,7 +409,7 @@ public class BazookaShooter : MonoBehaviourPun
         float closeness = 1f - distance / radius;
         // Squared falloff, so a blast halfway to the edge gives a quarter of the launch speed.
         float selfBlast = closeness * closeness;
-        shooter.Fall(2f, 0f);
+        shooter.Fall(GunCharacterLaunch.BlastRagdollSeconds, 0f);
 
         // The force is divided by the fixed time step so the launch speed is reached in one physics step.
         float launchSpeed = Plugin.SelfKnockback * selfBlast;

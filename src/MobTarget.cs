@@ -32,11 +32,11 @@ internal abstract class MobTarget<T> : ShotTarget<T> where T : global::Mob
             // not ours: the owner sets it Dead, or everybody does when it has no owner
             if (view.Owner != null)
             {
-                view.RPC("RPC_SyncMobState", view.Owner, (int)global::Mob.MobState.Dead);
+                view.RPC(GameCompat.SyncMobStateRpc, view.Owner, (int)global::Mob.MobState.Dead);
             }
             else
             {
-                view.RPC("RPC_SyncMobState", RpcTarget.All, (int)global::Mob.MobState.Dead);
+                view.RPC(GameCompat.SyncMobStateRpc, RpcTarget.All, (int)global::Mob.MobState.Dead);
             }
             return;
         }

@@ -100,7 +100,7 @@ public class Plugin : BaseUnityPlugin
           + "and hurts you. RocketJump: rockets never hurt scouts (you or anyone else); "
           + "your own blast is a rocket jump you steer with WASD in the air. Creatures are hit in both modes. "
           + "Host's value is used in multiplayer.");
-        shots = Config.Bind("Bazooka", "Shots", 5, new ConfigDescription(
+        shots = Config.Bind("Bazooka", "Shots", DefaultShots, new ConfigDescription(
             "Rockets in each bazooka, with no refill. 0 = infinite. Host's value is used in multiplayer.",
             new AcceptableValueRange<int>(0, 999)));
         recoil = Config.Bind("Bazooka", "Recoil", 6f, new ConfigDescription(
@@ -140,7 +140,7 @@ public class Plugin : BaseUnityPlugin
         jumpLaunchSpeed = Config.Bind(RocketJumpSection, "LaunchSpeed", 20f, new ConfigDescription(
             "Rocket jump speed in metres per second at point-blank; half that at the edge of the "
           + $"blast ({MinBlastReach}m, or ExplosionRadius if bigger). Rockets fired mid-air chain: one under you "
-          + $"while falling cancels the fall, then launches you (speed capped at {40f}).",
+          + $"while falling cancels the fall, then launches you (speed capped at {RocketFlight.MaxSpeed}).",
             new AcceptableValueRange<float>(0f, 40f)));
         jumpLaunchUp = Config.Bind(RocketJumpSection, "LaunchUp", 0.6f, new ConfigDescription(
             "Extra upward pull on a rocket jump. 0 = straight away from the blast.",
@@ -566,11 +566,11 @@ public class Plugin : BaseUnityPlugin
         // fuel bar hidden.
         bazooka.totalUses = InfiniteShots ? -1 : ShotCount;
         bazooka.carryWeight = CarryWeight;
-        bazooka.UIData.itemName = "Bazooka";
-        ApplyIcon(bazooka, "Peak.Bazooka.icons.BazookaIcon.png", "Bazooka");
+        bazooka.UIData.itemName = BazookaText.BazookaItemName;
+        ApplyIcon(bazooka, "Peak.Bazooka.icons.BazookaIcon.png", BazookaText.BazookaItemName);
         bazooka.UIData.hideFuel = InfiniteShots;
         bazooka.UIData.hasMainInteract = true;
-        bazooka.UIData.mainInteractPrompt = "SHOOT";
+        bazooka.UIData.mainInteractPrompt = BazookaText.ShootPrompt;
 
         // With fireRate 0.8 and OnPressed only, each press fires at most once per 0.8 seconds, and
         // holding the button does not auto-fire.

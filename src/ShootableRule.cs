@@ -46,7 +46,7 @@ internal sealed class ShootableRule
 
     internal void Bind(ConfigFile config)
     {
-        entry = config.Bind("Targets", Key, true, $"Rockets {Effect}. Host's value in multiplayer.");
+        entry = config.Bind(ShootableRules.Section, Key, true, $"Rockets {Effect}. Host's value in multiplayer.");
     }
 }
 
