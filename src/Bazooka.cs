@@ -78,7 +78,7 @@ namespace Peak.Bazooka
 
             // Layer indices run 0 to 31, so this bit always fits in an int mask.
             int layerBit = 1 << collider.gameObject.layer;
-            if (((int)HelperFunctions.CharacterAndDefaultMask & layerBit) == 0)
+            if ((HelperFunctions.CharacterAndDefaultMask & layerBit) == 0)
                 return TryHitStage(ShotStage.World, collider, source, shotId, layerBit);
 
             // These targets get first claim on a collider, ahead of the character check below.

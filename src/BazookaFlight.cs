@@ -43,10 +43,9 @@ namespace Peak.Bazooka
                 return;
 
             // A hit whose shot is not known yet is deferred until the shot arrives.
-            int viewID = character.photonView.ViewID;
             // A false return means the hit was deferred or already used; the deferred action runs
             // the blast later, so it must not run here too.
-            if (!ShotLedger.TryConsumeOrDeferHit(info.Sender, shotId, viewID,
+            if (!ShotLedger.TryConsumeOrDeferHit(info.Sender, shotId, character.photonView.ViewID,
                     () => Blast(direction, strength, knockback)))
                 return;
 

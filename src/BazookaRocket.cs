@@ -72,7 +72,7 @@ namespace Peak.Bazooka
         // counts only when it is a solid collider of a character.
         private bool TryFindImpact(Vector3 from, Vector3 direction, float distance, out Vector3 impact)
         {
-            int mask = (int)HelperFunctions.CharacterAndDefaultMask | (int)HelperFunctions.terrainMapMask | ShotTargetRegistry.ExtraLayerMask;
+            int mask = HelperFunctions.CharacterAndDefaultMask | HelperFunctions.terrainMapMask | ShotTargetRegistry.ExtraLayerMask;
             int count = Physics.SphereCastNonAlloc(from, Radius, direction, Hits, distance, mask, QueryTriggerInteraction.Collide);
             float nearest = float.MaxValue;
             impact = from;

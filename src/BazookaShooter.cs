@@ -222,7 +222,7 @@ public class BazookaShooter : MonoBehaviourPun
         var seen = new HashSet<Item>();
 
         // HelperFunctions.DefaultMask is the layers items live on.
-        foreach (Collider col in Physics.OverlapSphere(point, radius, (int)HelperFunctions.DefaultMask, QueryTriggerInteraction.Ignore))
+        foreach (Collider col in Physics.OverlapSphere(point, radius, HelperFunctions.DefaultMask, QueryTriggerInteraction.Ignore))
         {
             Item item = col != null ? col.GetComponentInParent<Item>() : null;
             if (item == null || item.itemState != ItemState.Ground) continue;
@@ -263,7 +263,7 @@ public class BazookaShooter : MonoBehaviourPun
 
         // One best target per character, drawn from any of its colliders.
         var targets = new Dictionary<int, (Collider collider, Vector3 point, float distance)>();
-        int layerMask = (int)HelperFunctions.CharacterAndDefaultMask | ShotTargetRegistry.ExtraLayerMask;
+        int layerMask = HelperFunctions.CharacterAndDefaultMask | ShotTargetRegistry.ExtraLayerMask;
         int terrainMask = HelperFunctions.terrainMapMask.value;
         float gameplayRadius = Plugin.BlastReach;
 
@@ -328,10 +328,9 @@ public class BazookaShooter : MonoBehaviourPun
         if (local == null) return;
 
         // The hit waits for the shot's confirmation in the ledger, or is rejected when the ledger proves it invalid.
-        int targetViewId = local.photonView.ViewID;
         // Returns true only when the hit may apply now; a deferred hit runs later through the
         // callback, and a rejected one never runs.
-        if (!ShotLedger.TryConsumeOrDeferHit(info.Sender, shotId, targetViewId,
+        if (!ShotLedger.TryConsumeOrDeferHit(info.Sender, shotId, local.photonView.ViewID,
                 () => ApplyGunImpact(local, direction, strength, knockback))) return;
         ApplyGunImpact(local, direction, strength, knockback);
     }

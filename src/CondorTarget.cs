@@ -82,8 +82,7 @@ internal sealed class CondorTarget : ShotTarget<Condor>
             if (data == null || carrier is null) continue;
 
             // Unity's overloaded == is true for a destroyed object that is still referenced.
-            var carrierIsGone = carrier == null;   // Unity null / destroyed
-            if (carrierIsGone || carrier == condor)
+            if (carrier == null || carrier == condor)
                 data.carrierCondor = null;
         }
     }

@@ -65,13 +65,12 @@ internal sealed class FrogTarget : ShotTarget<FrogTongue>
         if (!destroy) return;
 
         var view = ViewOf(frog);
-        var object_ = item != null ? item.gameObject : frog.gameObject;
         // In a room only the master destroys; a client that is not master destroys nothing and
         // still spawns the legs.
         if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient && view != null && view.ViewID != 0)
             PhotonNetwork.Destroy(view.gameObject);
         else if (!PhotonNetwork.InRoom)
-            Object.Destroy(object_);
+            Object.Destroy(item != null ? item.gameObject : frog.gameObject);
 
         // Only the defeating side spawns, so a networked room gets a single set of legs.
         SpawnCookedFrogLegs(legsReplace, spawnPoint);

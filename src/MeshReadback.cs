@@ -91,11 +91,9 @@ namespace Peak.Bazooka
                 // The tolerance is 2% of the bounds diagonal plus a small floor. For example, a
                 // diagonal of 10 allows 0.201 of drift.
                 float tolerance = source.bounds.size.magnitude * 0.02f + 0.001f;
-                bool wrongProduct =
-                    read.Length == 0 ||
+                if (read.Length == 0 ||
                     (measured.size - source.bounds.size).magnitude > tolerance ||
-                    (measured.center - source.bounds.center).magnitude > tolerance;
-                if (wrongProduct)
+                    (measured.center - source.bounds.center).magnitude > tolerance)
                 {
                     Plugin.Log.LogWarning($"Mesh '{source.name}' read back from the GPU does not match its bounds; not used.");
                     UnityEngine.Object.Destroy(rebuilt);

@@ -167,7 +167,7 @@ public class Plugin : BaseUnityPlugin
         MigrateExplosionRadiusToMatchVisual();
         DropRetiredConfigKeys();
 
-        GameCompat.PatchAll(new Harmony(Name ?? Id));
+        GameCompat.PatchAll(new Harmony(Id));
         RunStartupCheck("game name check", GameCompat.CheckNamedMembers);
         RunStartupCheck("shot targets", ShotTargetRegistry.Initialize);
 
@@ -309,9 +309,8 @@ public class Plugin : BaseUnityPlugin
         // such as 6.5, keeps it. This must run after the renames, which also save the file.
         if (explosionRadius == null || !Mathf.Approximately(explosionRadius.Value, OldDefaultExplosionRadius))
             return;
-        float migrated = DefaultExplosionRadius;
-        explosionRadius.Value = migrated;
-        Log.LogInfo($"ExplosionRadius {OldDefaultExplosionRadius} → {migrated} so the blast matches the fireball.");
+        explosionRadius.Value = DefaultExplosionRadius;
+        Log.LogInfo($"ExplosionRadius {OldDefaultExplosionRadius} → {DefaultExplosionRadius} so the blast matches the fireball.");
         Config.Save();
         lastConfigWriteUtc = SafeConfigWriteTime();
     }
