@@ -177,14 +177,14 @@ public class BazookaShooter : MonoBehaviourPun
             GameObject fx = UnityEngine.Object.Instantiate(Plugin.ExplosionPrefab, point, Quaternion.identity);
 
             // Scale the whole effect to the configured radius, so the cloud stays inside the area the blast reaches.
-            float cap = Plugin.ExplosionRadius / Plugin.DynamiteExplosionRadius;
-            fx.transform.localScale = Vector3.one * cap;
+            float scale = Plugin.ExplosionRadius / Plugin.DynamiteExplosionRadius;
+            fx.transform.localScale = Vector3.one * scale;
 
             var ball = fx.GetComponent<ExplosionEffect>() ?? fx.GetComponentInChildren<ExplosionEffect>();
             if (ball != null)
             {
                 // The effect's own sphere is sized in world units and is not scaled by the parent, so scale it by the same factor.
-                ball.baseScale *= cap;
+                ball.baseScale *= scale;
                 ball.explosionRadius = Plugin.ExplosionRadius;
                 // One burst rather than a cascade.
                 ball.explosionPointCount = 1;

@@ -78,9 +78,9 @@ internal static class BazookaText
             {
                 Plugin.Log.LogWarning("Translation resource " + ResourceName + " was not found.");
             }
-            else using (var utf8 = new StreamReader(stream, System.Text.Encoding.UTF8))
+            else using (var reader = new StreamReader(stream, System.Text.Encoding.UTF8))
             {
-                Merge(table, utf8.ReadToEnd(), languages, ResourceName);
+                Merge(table, reader.ReadToEnd(), languages, ResourceName);
             }
         }
 

@@ -541,21 +541,21 @@ public class Plugin : BaseUnityPlugin
         StripItemAntigrav(gunObject, true);
         BazookaPaint.Apply(gunObject);
 
-        Action_Antizooka shotPoke = gunObject.GetComponent<Action_Antizooka>();
+        Action_Antizooka stockShot = gunObject.GetComponent<Action_Antizooka>();
         var gunItem = gunObject.GetComponent<Item>();
             Plugin.Log.LogInfo($"Bazooka hold: defaultPos {gunItem.defaultPos}, defaultForward {gunItem.defaultForward}, "
-                + "shot recoil " + (shotPoke != null ? shotPoke.recoilPos.ToString() : "none")
+                + "shot recoil " + (stockShot != null ? stockShot.recoilPos.ToString() : "none")
                 + " (the vanilla shot juice settles at (0, 0, 0))."
                 );
         // The flags are cleared instead of removing the component, so the shot recoil values
         // logged above stay on the clone.
-        if (shotPoke != null)
+        if (stockShot != null)
         {
             // The firing brain is our Action_Gun; the stock action must stay silent.
-            shotPoke.OnCastFinished = false;
-            shotPoke.OnPressed = false;
-            shotPoke.OnHeld = false;
-            shotPoke.OnReleased = false;
+            stockShot.OnCastFinished = false;
+            stockShot.OnPressed = false;
+            stockShot.OnHeld = false;
+            stockShot.OnReleased = false;
         }
 
         Item bazooka = gunObject.GetComponent<Item>();
@@ -644,8 +644,8 @@ public class Plugin : BaseUnityPlugin
             UnityEngine.Object.DestroyImmediate(aoe);
         foreach (Rigidbody body in visual.GetComponentsInChildren<Rigidbody>(true))
             UnityEngine.Object.DestroyImmediate(body);
-        foreach (Collider collider_ in visual.GetComponentsInChildren<Collider>(true))
-            UnityEngine.Object.DestroyImmediate(collider_);
+        foreach (Collider collider in visual.GetComponentsInChildren<Collider>(true))
+            UnityEngine.Object.DestroyImmediate(collider);
 
         var kept = new SortedSet<string>();
         foreach (Component component in visual.GetComponentsInChildren<Component>(true))
