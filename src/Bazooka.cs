@@ -372,8 +372,8 @@ namespace Peak.Bazooka
     internal static class BazookaPaint
     {
         private enum Paint { Red, Original, White }
-        private static readonly UnityEngine.Color32 RocketRed = new UnityEngine.Color32(224, 42, 31, 255);
-        private static readonly UnityEngine.Color32 PaperWhite = new UnityEngine.Color32(242, 240, 234, 255);
+        private static readonly Color32 RocketRed = new Color32(224, 42, 31, 255);
+        private static readonly Color32 PaperWhite = new Color32(242, 240, 234, 255);
         // How much of the overlay colours is kept on the painted materials.
         private const float GrimeKept = 0.3f;
         // Brass pieces reaching below this z count as grips.
@@ -406,7 +406,7 @@ namespace Peak.Bazooka
                 {
                     // Cannot be read (a compressed mesh, say). Fall back to
                     // painting the brass sub-mesh red and every other one white.
-                    Material[] fallback = new UnityEngine.Material[materials.Length];
+                    Material[] fallback = new Material[materials.Length];
                     for (int i = 0; i < materials.Length; i++)
                         fallback[i] = Painted(template, i == brass ? Paint.Red : Paint.White);
                     renderer.sharedMaterials = fallback;
@@ -425,7 +425,7 @@ namespace Peak.Bazooka
                 List<Material> painted = new();
                 List<string> counts = new();
                 int slot = 0;
-                foreach (System.Collections.Generic.KeyValuePair<Paint, List<int>> part in parts)
+                foreach (KeyValuePair<Paint, List<int>> part in parts)
                 {
                     mesh.SetTriangles(part.Value, slot++);
                     painted.Add(part.Key == Paint.Original ? template : Painted(template, part.Key));
@@ -447,7 +447,7 @@ namespace Peak.Bazooka
         {
             Vector3[] vertices = mesh.vertices;
             SortedDictionary<Paint, List<int>> parts = new();
-            void Add(Paint paint, System.Collections.Generic.IEnumerable<int> triangles)
+            void Add(Paint paint, IEnumerable<int> triangles)
             {
                 if (!parts.TryGetValue(paint, out List<int> list))
                     parts[paint] = list = new List<int>();
@@ -579,11 +579,11 @@ namespace Peak.Bazooka
             return painted;
         }
 
-        private static Texture2D Flat(UnityEngine.Color32 colour)
+        private static Texture2D Flat(Color32 colour)
         {
             // A 4x4 texture of one colour, without mip maps.
             Texture2D texture = new(4, 4, TextureFormat.RGBA32, false);
-            UnityEngine.Color32[] pixels = new UnityEngine.Color32[16];
+            Color32[] pixels = new Color32[16];
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colour;
             texture.SetPixels32(pixels);
             // Passing true as the second argument makes the texture non-readable and frees its
@@ -592,7 +592,7 @@ namespace Peak.Bazooka
             return texture;
         }
 
-        private static void SetIfPresent(UnityEngine.Material material, string property, float value)
+        private static void SetIfPresent(Material material, string property, float value)
         {
             if (material.HasProperty(property))
                 material.SetFloat(property, value);

@@ -319,7 +319,7 @@ public class Plugin : BaseUnityPlugin
     /// Runs one startup step; a failure is logged as a warning with its cause instead of
     /// aborting startup.
     /// </summary>
-    static void RunStartupCheck(string what, System.Action check)
+    static void RunStartupCheck(string what, Action check)
     {
         // Each step is isolated, so a failing check still lets later steps, such as adding
         // HostConfigSync and the coroutines, run.
@@ -338,7 +338,7 @@ public class Plugin : BaseUnityPlugin
     {
         try
         {
-            return System.IO.File.GetLastWriteTimeUtc(Config.ConfigFilePath);
+            return File.GetLastWriteTimeUtc(Config.ConfigFilePath);
         }
         catch (Exception)
         {
